@@ -338,6 +338,8 @@ namespace NeptusDroidLib
                 {
                     Directory.CreateDirectory(s);
                 }
+                Directory.CreateDirectory(AppLogPath);  // Create the folders before the access rules, which not every platform has
+                Directory.CreateDirectory(AppConfigPath);
                 DirectorySecurity d = Directory.GetAccessControl(s);
                 SecurityIdentifier a = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 FileSystemAccessRule r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
