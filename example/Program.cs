@@ -57,7 +57,7 @@ namespace NeptusDroidExample
 
             foreach (NeptusDroid.DeviceThread DT in NeptusDroid.DeviceThreads)
                 Console.WriteLine(JsonConvert.SerializeObject(DT.Device, Formatting.Indented, new JsonSerializerSettings() { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
-            Console.WriteLine("Log: " + NeptusDroid.AppLogPath + "NeptusDroid.log");
+            Console.WriteLine("Log: " + (NeptusDroid.AppLogPath + "NeptusDroid.log").Replace('\\', System.IO.Path.DirectorySeparatorChar));
         }
     }
 }
