@@ -34,8 +34,7 @@ namespace NeptusDroidLib.Tests
         [Fact]
         public void InitSystemWritesANewIniAndReadsItBack()
         {
-            if (File.Exists(ini))
-                File.Delete(ini);
+            Directory.Delete(NeptusDroid.AppConfigPath, true);
             Restart();
             string id = NeptusDroid.DroidID;
             Assert.Equal(32, id.Length);

@@ -11,7 +11,7 @@ using System.Text;
 
 namespace SnmpSharpNet
 {
-    public enum SnmpVersion { Ver1 = 0, Ver2 = 1, Ver3 = 3 }
+    public enum SnmpVersion { Ver1 = 0, Ver2 = 1 }
 
     public class SnmpException : Exception
     {
@@ -20,28 +20,22 @@ namespace SnmpSharpNet
 
     public abstract class AsnType
     {
-        public byte Type { get; protected set; }
     }
 
     public class Oid : AsnType
     {
         private readonly uint[] ids;
-        public Oid(string value)
-        {
-            Type = 0x06;
-            ids = value.Trim('.').Split('.').Select(uint.Parse).ToArray();
-        }
-        internal Oid(uint[] value) { Type = 0x06; ids = value; }
+        internal Oid(string value) { ids = value.Trim('.').Split('.').Select(uint.Parse).ToArray(); }
+        internal Oid(uint[] value) { ids = value; }
         internal uint[] ToArray() { return ids; }
-        public bool IsRootOf(Oid leaf) { return leaf.ids.Length > ids.Length && ids.SequenceEqual(leaf.ids.Take(ids.Length)); }
+        internal bool IsRootOf(Oid leaf) { return leaf.ids.Length > ids.Length && ids.SequenceEqual(leaf.ids.Take(ids.Length)); }
         public override string ToString() { return string.Join(".", ids); }
     }
 
     public class OctetString : AsnType
     {
         private readonly byte[] data;
-        public OctetString(byte[] value) { Type = 0x04; data = value; }
-        public byte[] ToArray() { return data; }
+        internal OctetString(byte[] value) { data = value; }
         // Text where every byte is printable, else the bytes in hex separated by spaces
         public override string ToString()
         {

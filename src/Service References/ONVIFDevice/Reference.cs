@@ -8,7 +8,6 @@ namespace NeptusDroidLib.ONVIFDevice
     [System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.onvif.org/ver10/schema")]
     public partial class HostnameInformation
     {
-        public bool FromDHCP { get; set; }
         public string Name { get; set; }
     }
 
@@ -16,7 +15,6 @@ namespace NeptusDroidLib.ONVIFDevice
     public partial class SystemDateTime
     {
         public TimeZone TimeZone { get; set; }
-        public DateTime UTCDateTime { get; set; }
         public DateTime LocalDateTime { get; set; }
     }
 
@@ -52,16 +50,12 @@ namespace NeptusDroidLib.ONVIFDevice
     [System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.onvif.org/ver10/schema")]
     public partial class NetworkInterface
     {
-        public bool Enabled { get; set; }
         public NetworkInterfaceInfo Info { get; set; }
-        [System.Xml.Serialization.XmlAttributeAttribute()]
-        public string token { get; set; }
     }
 
     [System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.onvif.org/ver10/schema")]
     public partial class NetworkInterfaceInfo
     {
-        public string Name { get; set; }
         public string HwAddress { get; set; }
     }
 
@@ -120,16 +114,21 @@ namespace NeptusDroidLib.ONVIFDevice
         public NetworkInterface[] NetworkInterfaces;
     }
 
+    // Mono's HTTP transport reads Digest credentials from ClientCredentials.UserName only: both clients hand them over when they open
+    internal static class MonoDigest
+    {
+        public static void HandOver(System.ServiceModel.Description.ClientCredentials credentials)
+        {
+            credentials.UserName.UserName = credentials.HttpDigest.ClientCredential.UserName;
+            credentials.UserName.Password = credentials.HttpDigest.ClientCredential.Password;
+        }
+    }
+
     public partial class DeviceClient : System.ServiceModel.ClientBase<Device>, Device
     {
         public DeviceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : base(binding, remoteAddress)
         {
-            // Mono's HTTP transport reads Digest credentials from ClientCredentials.UserName only
-            this.ChannelFactory.Opening += (sender, e) =>
-            {
-                this.ClientCredentials.UserName.UserName = this.ClientCredentials.HttpDigest.ClientCredential.UserName;
-                this.ClientCredentials.UserName.Password = this.ClientCredentials.HttpDigest.ClientCredential.Password;
-            };
+            this.ChannelFactory.Opening += (sender, e) => ONVIFDevice.MonoDigest.HandOver(this.ClientCredentials);
         }
 
         GetDeviceInformationResponse Device.GetDeviceInformation(GetDeviceInformationRequest request)

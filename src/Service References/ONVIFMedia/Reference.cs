@@ -8,7 +8,6 @@ namespace NeptusDroidLib.ONVIFMedia
     [System.Xml.Serialization.XmlTypeAttribute(Namespace = "http://www.onvif.org/ver10/schema")]
     public partial class Profile
     {
-        public string Name { get; set; }
         [System.Xml.Serialization.XmlAttributeAttribute()]
         public string token { get; set; }
     }
@@ -50,12 +49,7 @@ namespace NeptusDroidLib.ONVIFMedia
     {
         public MediaClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : base(binding, remoteAddress)
         {
-            // Mono's HTTP transport reads Digest credentials from ClientCredentials.UserName only
-            this.ChannelFactory.Opening += (sender, e) =>
-            {
-                this.ClientCredentials.UserName.UserName = this.ClientCredentials.HttpDigest.ClientCredential.UserName;
-                this.ClientCredentials.UserName.Password = this.ClientCredentials.HttpDigest.ClientCredential.Password;
-            };
+            this.ChannelFactory.Opening += (sender, e) => ONVIFDevice.MonoDigest.HandOver(this.ClientCredentials);
         }
 
         GetProfilesResponse Media.GetProfiles(GetProfilesRequest request)
