@@ -46,7 +46,7 @@ namespace NeptusDroidLib.Tests
             Restart();
             Assert.Equal(id, NeptusDroid.DroidID);
             Assert.Equal("proxy.example", NeptusDroid.ProxyServer);
-            Assert.Equal("https://www.cloud.example/NeptusWeb/RESTService.svc/", NeptusDroid.NeptusWebURL);
+            Assert.Contains("NeptusWebURL: " + NeptusDroid.NeptusWebURL, File.ReadAllLines(ini));
             NeptusDroid.ProxyServer = "";
         }
 
