@@ -14,13 +14,13 @@ namespace NeptusDroidLib.Tests
 
         public SettingsTests()
         {
-            saved = File.Exists(ini) ? File.ReadAllText(ini) : null;
+            NeptusDroid.InitSystem();
+            saved = File.ReadAllText(ini);
         }
 
         public void Dispose()
         {
-            if (saved != null)
-                File.WriteAllText(ini, saved);
+            File.WriteAllText(ini, saved);
         }
 
         private static void Restart()
@@ -68,7 +68,6 @@ namespace NeptusDroidLib.Tests
         [Fact]
         public void LogToDiskAppendsAndDebugLogsOnlyForDebugIPs()
         {
-            NeptusDroid.InitSystem();
             string log = NeptusDroid.AppLogPath + "NeptusDroid.log";
             string mark = Guid.NewGuid().ToString();
             NeptusDroid.LogToDisk("first " + mark);
@@ -87,7 +86,6 @@ namespace NeptusDroidLib.Tests
         [Fact]
         public void UpdateDTAppInfoDescribesThisMachine()
         {
-            NeptusDroid.InitSystem();
             NeptusDroid.UpdateDTAppInfo();
             Assert.Equal("Neptus", NeptusDroid.DtAppInfo.AppName);
             Assert.Equal(NeptusDroid.BuildVersion, NeptusDroid.DtAppInfo.BuildVersion);

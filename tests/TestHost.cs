@@ -20,8 +20,9 @@ namespace NeptusDroidLib.Tests
 
         static TestHost()
         {
-            // The stand-ins for Windows' tools come first on PATH
+            // The stand-ins for Windows' tools come first on PATH; the library starts as a host program starts it
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            NeptusDroid.InitSystem();
         }
 
         private static string FindRepo()
