@@ -98,7 +98,7 @@ namespace NeptusDroidLib.Tests
 
             dev = Scan("router", "", "");
             Assert.Equal("Router Admin [Router-Web/2.0]", dev.DeviceType);
-            Assert.Null(dev.Protocols.Split(';').FirstOrDefault(o => o == "HTTP"));
+            Assert.DoesNotContain("HTTP", dev.Protocols.Split(';'));
         }
 
         [Fact]
