@@ -3343,7 +3343,7 @@ namespace NeptusDroidLib
                             LogDebugIPToDisk("ONVIF Media URI: " + uri.Uri, Dev);
                             UpdateParameter(Dev, "ONVIF Media URI", uri.Uri);
 
-                            Dev.DeviceImages.Add(new DeviceImage() { Image = SendHTTPRequestBinary(Dev, uri.Uri, Username, Password) });
+                            Dev.DeviceImages.Add(new DeviceImage() { Image = SendHTTPRequestBinary(Dev, uri.Uri, Username, Dev.Password) });
                             LogDebugIPToDisk("ONVIF username: " + Dev.ONVIFUsername + " worked. Read image of " + (Dev.DeviceImages[0].Image.Length / 1024) + " kB ", Dev);
                         }
                         catch (Exception ex)

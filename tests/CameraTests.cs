@@ -117,7 +117,7 @@ namespace NeptusDroidLib.Tests
             Assert.Equal("00408CAABBCC", dev.MACAddress);
             Assert.Equal("ONVIF;HTTP", dev.Protocols);
             Assert.Equal("http://127.0.0.16/onvif/snapshot.jpg", TestHost.Parameter(dev, "ONVIF Media URI"));
-            Assert.NotEmpty(Assert.Single(dev.DeviceImages).Image);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(TestHost.Stubs, "Camera", "image.jpg")), Assert.Single(dev.DeviceImages).Image);
         }
 
         [Fact]

@@ -2,8 +2,8 @@
 // Usage: mono Camera.exe <ip> <data file>
 // Data file lines: "Key: value" settings (User, Password, Auth Basic or Digest, Server, and for ONVIF
 // Manufacturer, Model, FirmwareVersion, SerialNumber, HardwareId, Hostname, TZ, HwAddress, Snapshot),
-// and "/path?query = body" answers ("@file" answers a file beside the data file). "/" and the ONVIF
-// snapshot are open; where a User is set, every other path, and ONVIF at /onvif/device_service, wants the login.
+// and "/path?query = body" answers ("@file" answers a file beside the data file). "/" is open; where a User
+// is set, every other path, ONVIF at /onvif/device_service and its snapshot too, wants the login.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,7 +65,7 @@ class Camera
             response.StatusCode = 404;
             return;
         }
-        if (Settings.ContainsKey("User") && url != "/" && !snapshot && !LoggedIn(request))
+        if (Settings.ContainsKey("User") && url != "/" && !LoggedIn(request))
         {
             response.StatusCode = 401;
             response.AddHeader("WWW-Authenticate", Setting("Auth") == "Basic" ? "Basic realm=\"Camera\"" : "Digest realm=\"Camera\", qop=\"auth\", nonce=\"" + Nonce + "\"");
