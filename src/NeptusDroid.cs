@@ -3520,8 +3520,8 @@ namespace NeptusDroidLib
                     SwitchPort Port = Switch.Ports.SingleOrDefault(o => o.PortNumber == int.Parse(PortSpeeds[i].OID));
                     if (Port != null)
                     {
-                        int intRes;
-                        if (int.TryParse(PortSpeeds[i].Value, out intRes))
+                        long intRes;
+                        if (long.TryParse(PortSpeeds[i].Value, out intRes))
                         {
                             Port.PortSpeedInt = intRes;
                             switch (PortSpeeds[i].Value)
@@ -3605,7 +3605,7 @@ namespace NeptusDroidLib
                 }
 
                 // Check bitrate
-                Thread.Sleep(5);
+                Thread.Sleep(5 * 1000);
                 NeptusDroid.LogDebugIPToDisk("Getting SNMP Out Octets again at OID 1.3.6.1.2.1.2.2.1.16...", Dev);
                 DateTime S2Stop = DateTime.Now;
                 List<OIDItem> OutOctets2 = GetSNMPOIDList("1.3.6.1.2.1.2.2.1.16", Dev, SnmpVersion.Ver2, SnmpCommunity);

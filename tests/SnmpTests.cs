@@ -87,7 +87,7 @@ namespace NeptusDroidLib.Tests
             Assert.Equal("Gi0/10", names.Last().Value);
             List<NeptusDroid.OIDItem> speeds = NeptusDroid.GetSNMPOIDList("1.3.6.1.2.1.2.2.1.5", dev, SnmpVersion.Ver1, "neptus");
             Assert.Equal(10, speeds.Count);
-            Assert.All(speeds, o => Assert.Equal("1000000000", o.Value));
+            Assert.Equal("4294967295", speeds[3].Value);
             Assert.Empty(NeptusDroid.GetSNMPOIDList("1.3.6.1.2.1.31.1.1.1.1", dev, SnmpVersion.Ver2, "wrong"));
         }
 
@@ -179,6 +179,10 @@ namespace NeptusDroidLib.Tests
             Assert.Equal("001122334455 : 127.0.0.26 :", TestHost.Parameter(sw, "Port Device Info 03"));
             Assert.Equal("<2 MACs Connected>", TestHost.Parameter(sw, "Port Device Info 04"));
             Assert.Equal("4 up of 10 total", TestHost.Parameter(sw, "Port Count"));
+            Assert.Equal("4294967295b/s", TestHost.Parameter(sw, "Port Speed 04"));
+            // Port 3's counters grow 100 Kb/s by the clock in whole seconds: both readings must lie seconds apart
+            Assert.InRange(int.Parse(TestHost.Parameter(sw, "Port In 03").Replace(" Kb/s", "")), 80, 130);
+            Assert.InRange(int.Parse(TestHost.Parameter(sw, "Port Out 03").Replace(" Kb/s", "")), 80, 130);
         }
     }
 }

@@ -58,10 +58,10 @@ namespace NeptusDroidLib.Tests
             return dev.Parameters.Where(o => o.Name == name).Select(o => o.Value).SingleOrDefault();
         }
 
-        // Starts a stand-in and waits until it prints the line that says it is ready (on stdout, or on stderr, which C leaves unbuffered)
+        // Starts a stand-in in the repository's folder and waits until it prints the line that says it is ready (on stdout, or on stderr, which C leaves unbuffered)
         public static Process Start(string file, string args, string ready, bool onStderr = false)
         {
-            Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = !onStderr, RedirectStandardError = onStderr });
+            Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = !onStderr, RedirectStandardError = onStderr, WorkingDirectory = Repo });
             StreamReader output = onStderr ? p.StandardError : p.StandardOutput;
             string line;
             while ((line = output.ReadLine()) != null && !line.Contains(ready))
