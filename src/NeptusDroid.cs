@@ -681,6 +681,7 @@ namespace NeptusDroidLib
             try
             {
                 // Reset device
+                DT.Device.Status = "";
                 DT.Device.Protocols = "";
                 DT.Device.OpenPorts = "";
                 DT.Device.OpenPortList = new List<int>();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -60,9 +61,17 @@ namespace NeptusDroidLib.Tests
                 Assert.Equal(new[] { 8082 }, dev.OpenPortList);
                 Assert.Equal("Network Device", dev.DeviceType);
                 Assert.False(string.IsNullOrEmpty(dev.Hostname));
+
+                // Scanned again once it answers neither ping nor the port, it is Offline
+                listener.Stop();
+                File.WriteAllText("/proc/sys/net/ipv4/icmp_echo_ignore_all", "1");
+                TestHost.Scan(dev);
+                Assert.Equal("Offline", dev.Status);
+                Assert.Equal(2, dev.ScanStatus);
             }
             finally
             {
+                File.WriteAllText("/proc/sys/net/ipv4/icmp_echo_ignore_all", "0");
                 listener.Stop();
                 NeptusDroid.DeviceThreads.Clear();
             }
