@@ -2852,12 +2852,12 @@ namespace NeptusDroidLib
                 // Page scan: .* | Title: $title$ | Body: $body$
                 if (Result.ToLower().Contains("<title>"))
                 {
-                    Title = Result.Substring(Result.IndexOf("<title>") + 7);
-                    Title = Title.Substring(0, Title.IndexOf("</title>"));
+                    Title = Result.Substring(Result.ToLower().IndexOf("<title>") + 7);
+                    Title = Title.Substring(0, Title.ToLower().IndexOf("</title>"));
                 }
-                if(Result.ToLower().Contains("title="))
+                if(Result.ToLower().Contains("title=") && Result.Substring(Result.ToLower().IndexOf("title=")).Contains(";"))
                 {
-                    Title = Result.Substring(Result.IndexOf("title=") + 6);
+                    Title = Result.Substring(Result.ToLower().IndexOf("title=") + 6);
                     Title = Title.Substring(0, Title.IndexOf(";"));
                     Title = Title.Replace("'", "");
                     LogDebugIPToDisk("HTML title found: " + Title, Dev);

@@ -14,7 +14,7 @@ namespace NeptusDroidLib.Tests
         public static readonly Dictionary<string, string> Addresses = new Dictionary<string, string>()
         {
             { "axis", "127.0.0.10" }, { "hikvision", "127.0.0.11" }, { "sony", "127.0.0.12" }, { "arecont", "127.0.0.13" },
-            { "dahua", "127.0.0.14" }, { "router", "127.0.0.15" }, { "onvif", "127.0.0.16" }
+            { "dahua", "127.0.0.14" }, { "router", "127.0.0.15" }, { "onvif", "127.0.0.16" }, { "nvr", "127.0.0.17" }
         };
         private readonly List<Process> cameras = new List<Process>();
 
@@ -95,6 +95,10 @@ namespace NeptusDroidLib.Tests
             NeptusDroid.Device dev = TestHost.NewDevice(Cameras.Addresses["onvif"]);
             NeptusDroid.GetHTTPInfo(dev, 80);
             Assert.Equal("Acme Camera", dev.DeviceType);
+
+            dev = TestHost.NewDevice(Cameras.Addresses["nvr"]);
+            NeptusDroid.GetHTTPInfo(dev, 80);
+            Assert.Equal("Acme NVR", dev.DeviceType);
 
             dev = Scan("router", "", "");
             Assert.Equal("Router Admin [Router-Web/2.0]", dev.DeviceType);
