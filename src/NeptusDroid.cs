@@ -1730,7 +1730,7 @@ namespace NeptusDroidLib
                     TimeSpan duration = DateTime.Now.Subtract(InstallDate);
                     duration = DateTime.Now.Subtract(InstallDate);
                     UpdateParameter(Dev, "Uptime", duration.Days.ToString() + ":" + duration.Hours.ToString("00") + ":" + duration.Minutes.ToString("00") + ":" + duration.Seconds.ToString("00"));
-                    if (Results.Count == 6)
+                    if (Results[0].Count == 6)
                     {
                         UpdateParameter(Dev, "Memory Total", (long.Parse(Results[0][5]) / 1024) + " MB");
                     }
