@@ -341,7 +341,7 @@ namespace NeptusDroidLib
                 Directory.CreateDirectory(AppLogPath);  // Create the folders before the access rules, which not every platform has
                 Directory.CreateDirectory(AppConfigPath);
                 DirectorySecurity d = Directory.GetAccessControl(s);
-                SecurityIdentifier a = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                SecurityIdentifier a = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 FileSystemAccessRule r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
                 d.AddAccessRule(r);
                 Directory.SetAccessControl(s, d);
@@ -352,7 +352,7 @@ namespace NeptusDroidLib
                 }
                 s = AppLogPath;
                 d = Directory.GetAccessControl(s);
-                a = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                a = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
                 d.AddAccessRule(r);
                 Directory.SetAccessControl(s, d);
@@ -363,7 +363,7 @@ namespace NeptusDroidLib
                 }
                 s = AppConfigPath;
                 d = Directory.GetAccessControl(s);
-                a = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                a = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
                 d.AddAccessRule(r);
                 Directory.SetAccessControl(s, d);
