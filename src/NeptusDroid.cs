@@ -970,7 +970,7 @@ namespace NeptusDroidLib
 
         public static string SendHTTPRequestText(Device dev, string url, int port = 80)
         {
-            HttpWebResponse resp;
+            HttpWebResponse resp = null;
             StreamReader reader = null;
             string output = "";
             try
@@ -999,6 +999,8 @@ namespace NeptusDroidLib
             catch (Exception ex)
             {
                 LogDebugIPToDisk("Application Exception: " + url + " Response: " + output + " : " + ex.Message, dev);
+                if (resp != null)
+                    resp.Close();
                 return ("Error: " + ex.Message);
             }
             resp.Close();
@@ -3896,7 +3898,8 @@ namespace NeptusDroidLib
                 }
 
                 // Now save all Switch info to switch list
-                LanSwitchList.Add(Switch);
+                lock (LanSwitchList)
+                    LanSwitchList.Add(Switch);
 
                 List<string> Lines = Set.Split('\n').ToList();
                 for (int i = 0; i < Lines.Count; i++)
@@ -3942,7 +3945,7 @@ namespace NeptusDroidLib
                                 if (tDev != null)
                                 {
                                     tDev.SwitchIPAndPort = LanSwitchList[i].SwitchIPAddress + " : " + sp.PortName;
-                                    UpdateParameter(Dev, "Switch IP And Port", tDev.SwitchIPAndPort);
+                                    UpdateParameter(tDev, "Switch IP And Port", tDev.SwitchIPAndPort);
                                     DBEntries = " : " + tDev.IPAddress + " : " + tDev.DeviceType;
                                 }
 
