@@ -444,11 +444,6 @@ namespace NeptusDroidLib
 
                 string DebugIPsSTR = ""; // Used for writing config file
 
-                string scBase = Assembly.GetExecutingAssembly().CodeBase;
-                UriBuilder uri = new UriBuilder(scBase);
-                string SCPath = Uri.UnescapeDataString(uri.Path);
-                string DroidDLLPath = Path.GetDirectoryName(SCPath) + "\\";
-
                 BuildVersion = FileVersionInfo.GetVersionInfo(Path.Combine(NeptusDroid.AppEXEPath, Process.GetCurrentProcess().ProcessName + ".exe")).ProductVersion;
 
                 SetUnsafeHeaders();
@@ -746,9 +741,7 @@ namespace NeptusDroidLib
                     LogDebugIPToDisk("Getting Hostname...", DT.Device);
                     try
                     {
-                        string Result = Dns.GetHostEntry(DT.Device.IPAddress).HostName;
-
-                        DT.Device.Hostname = Result;
+                        DT.Device.Hostname = Dns.GetHostEntry(DT.Device.IPAddress).HostName;
                     }
                     catch (Exception Ex)
                     {
@@ -932,8 +925,6 @@ namespace NeptusDroidLib
                     LogToDisk(DebugMsg);
                     req.Proxy = PxyServer;
                 }
-                
-                Uri ProxyUri = req.Proxy.GetProxy(req.Address);
 
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 {
@@ -942,8 +933,7 @@ namespace NeptusDroidLib
                         // Content as Text
                         using (StreamReader reader = new StreamReader(resp.GetResponseStream()))
                         {
-                            string output = reader.ReadToEnd();
-                            return output;
+                            return reader.ReadToEnd();
                         }
                     }
                     else
@@ -952,8 +942,7 @@ namespace NeptusDroidLib
                         using (BinaryReader reader = new BinaryReader(resp.GetResponseStream()))
                         {
                             byte[] bytes = reader.ReadBytes(10 * 1048576);
-                            String bytesb64 = Convert.ToBase64String(bytes);
-                            return bytesb64;
+                            return Convert.ToBase64String(bytes);
                         }
                     }
                 }
@@ -1131,8 +1120,7 @@ namespace NeptusDroidLib
                 pInfo.CreateNoWindow = true;
                 pInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-                Process p = new Process();
-                p = Process.Start(pInfo);
+                Process p = Process.Start(pInfo);
 
                 string result = p.StandardOutput.ReadToEnd();
                 p.Dispose();
@@ -1730,7 +1718,6 @@ namespace NeptusDroidLib
                     UpdateParameter(Dev, "Install Date", InstallDate.ToString(DateViewFormat));
                     InstallDate = ManagementDateTimeConverter.ToDateTime(Results[0][4]);
                     TimeSpan duration = DateTime.Now.Subtract(InstallDate);
-                    duration = DateTime.Now.Subtract(InstallDate);
                     UpdateParameter(Dev, "Uptime", duration.Days.ToString() + ":" + duration.Hours.ToString("00") + ":" + duration.Minutes.ToString("00") + ":" + duration.Seconds.ToString("00"));
                     if (Results[0].Count == 6)
                     {
@@ -1882,9 +1869,9 @@ namespace NeptusDroidLib
                         {
                             string Name = Results[i][0];
                             string Path = Results[i][1];
-                            string S = Int32.Parse(Results[i][2].ToString()).ToString("X");
+                            string S = Int32.Parse(Results[i][2]).ToString("X");
 
-                            LogDebugIPToDisk("WMI AV State: " + Results[i][2].ToString() + ":" + S + ":" + S.Substring(1, 2) + ":" + S.Substring(3, 2) + " (" + Path + ")", Dev);
+                            LogDebugIPToDisk("WMI AV State: " + Results[i][2] + ":" + S + ":" + S.Substring(1, 2) + ":" + S.Substring(3, 2) + " (" + Path + ")", Dev);
 
                             string Enabled = "";
                             string Updated = "";
@@ -2135,7 +2122,6 @@ namespace NeptusDroidLib
                 // Get the method name of the calling function
                 Msg = Msg.Replace("\n", "").Replace("\r", "");
                 StackFrame callStack = new StackFrame(1);
-                StackFrame caller = new StackFrame(2);
                 MethodBase methodName = callStack.GetMethod();
                 Type ClassName = methodName.DeclaringType;
                 string AllText = ClassName + "." + methodName.Name;
@@ -2427,8 +2413,7 @@ namespace NeptusDroidLib
                         {
                             Data[i] = Convert.ToByte(ByteStr.Substring(i * 2, 2), 16);
                         }
-                        ByteStr = System.Text.Encoding.ASCII.GetString(Data);
-                        StrValue = ByteStr;
+                        StrValue = System.Text.Encoding.ASCII.GetString(Data);
                     }
                     catch(Exception)
                     {
@@ -2992,8 +2977,7 @@ namespace NeptusDroidLib
                             UpdateParameter(Dev, "NTP Server", Result.Substring(Result.IndexOf('=') + 1).Trim());
                         if (NeptusDroid.Options == "I")
                         {
-                            byte[] B = SendHTTPRequestBinary(Dev, "/axis-cgi/jpg/image.cgi?resulution=640x480&compression=30", Dev.Username, Dev.Password);
-                            Dev.DeviceImages.Add(new DeviceImage() { Image = B });
+                            Dev.DeviceImages.Add(new DeviceImage() { Image = SendHTTPRequestBinary(Dev, "/axis-cgi/jpg/image.cgi?resulution=640x480&compression=30", Dev.Username, Dev.Password) });
                         }
                         return;
                     }
@@ -3003,14 +2987,12 @@ namespace NeptusDroidLib
                         LogDebugIPToDisk("Retrieving Camera Information (Dahua)...", Dev);
                         AddRemoveProtocol(Dev, "HTTP", true);
 
-                        List<string> Params = Result.Split('\n').ToList();
                         Dev.DeviceType = "Dahua";
                         if(NeptusDroid.Options=="I")
                         {
                             // Store device image
                             LogDebugIPToDisk("Retrieving Camera Image (Dahua)...", Dev);
-                            byte[] B = SendHTTPRequestBinary(Dev, "/cgi-bin/snapshot.cgi?chn=1", Dev.Username, Dev.Password);
-                            Dev.DeviceImages.Add(new DeviceImage() { Image = B });
+                            Dev.DeviceImages.Add(new DeviceImage() { Image = SendHTTPRequestBinary(Dev, "/cgi-bin/snapshot.cgi?chn=1", Dev.Username, Dev.Password) });
                         }
                         else
                         {
@@ -3073,7 +3055,6 @@ namespace NeptusDroidLib
                             if (Result.StartsWith("ModelName="))
                             {
                                 AddRemoveProtocol(Dev, "HTTP", true);
-                                string Result2 = Result.Replace("&", Environment.NewLine);
                                 List<string> SubResults = Result.Split('&').ToList();
                                 string Field = "";
                                 if (SubResults.Count(o => o.StartsWith("ModelName=")) == 1)
@@ -3105,7 +3086,6 @@ namespace NeptusDroidLib
                                 }
                                 else
                                 {
-                                    Result2 = Result.Replace("&", Environment.NewLine);
                                     SubResults = Result.Split('&').ToList();
                                     Field = "";
                                     if (SubResults.Count(o => o.StartsWith("MacAddress=")) == 1 && Dev.MACAddress == null)
@@ -3116,7 +3096,6 @@ namespace NeptusDroidLib
                                     }
 
                                     Result = SendHTTPRequestText(Dev, "/command/inquiry.cgi?inq=snmp", 80);
-                                    Result2 = Result.Replace("&", Environment.NewLine);
                                     SubResults = Result.Split('&').ToList();
                                     Field = "";
                                     if (SubResults.Count(o => o.StartsWith("community=")) == 1)
@@ -3572,8 +3551,6 @@ namespace NeptusDroidLib
                     {
                         long s1 = Port.InOctets;
                         long s2 = long.Parse(InOctets2[i].Value);
-                        double e = S1Duration;
-                        long speed = Port.PortSpeedInt;
 
                         long OctetsPerSec = 0;
                         double PortUtilisation = 0;
@@ -3586,10 +3563,10 @@ namespace NeptusDroidLib
                         }
                         else
                         {
-                            bitratediff = (long)(((s2 * 8) - (s1 * 8)) / e);
+                            bitratediff = (long)(((s2 * 8) - (s1 * 8)) / S1Duration);
                             OctetsPerSec = bitratediff / 1024;
-                            if (speed > 0)
-                                PortUtilisation = (bitratediff * 100d) / speed;
+                            if (Port.PortSpeedInt > 0)
+                                PortUtilisation = (bitratediff * 100d) / Port.PortSpeedInt;
                         }
                         Port.InBitrate = OctetsPerSec.ToString("#0") + " Kb/s";
                         Port.InUtilisation = PortUtilisation.ToString("#0") + " %";
@@ -3621,8 +3598,6 @@ namespace NeptusDroidLib
                     {
                         long s1 = Port.OutOctets;
                         long s2 = long.Parse(OutOctets2[i].Value);
-                        double e = S2Duration;
-                        long speed = Port.PortSpeedInt;
 
                         long OctetsPerSec = 0;
                         double PortUtilisation = 0;
@@ -3635,10 +3610,10 @@ namespace NeptusDroidLib
                         }
                         else
                         {
-                            bitratediff = (long)(((s2 * 8) - (s1 * 8)) / e);
+                            bitratediff = (long)(((s2 * 8) - (s1 * 8)) / S2Duration);
                             OctetsPerSec = bitratediff / 1024;
-                            if (speed > 0)
-                                PortUtilisation = (bitratediff * 100d) / speed;
+                            if (Port.PortSpeedInt > 0)
+                                PortUtilisation = (bitratediff * 100d) / Port.PortSpeedInt;
                         }
                         Port.OutBitrate = OctetsPerSec.ToString("#0") + " Kb/s";
                         Port.OutUtilisation = PortUtilisation.ToString("#0") + " %";
