@@ -2258,34 +2258,34 @@ namespace NeptusDroidLib
                             LogToDisk("Invalid Port Range: " + Check[i]);
                             return;
                         }
-                        int EndPort;
-                        if (!int.TryParse(Splits[0], out EndPort))
+                        int StartPort;
+                        if (!int.TryParse(Splits[0], out StartPort))
                         {
                             LogToDisk("Invalid End Port: " + Splits[0]);
                             return;
                         }
-                        int StartPort;
-                        if (!int.TryParse(Splits[1], out StartPort))
+                        int EndPort;
+                        if (!int.TryParse(Splits[1], out EndPort))
                         {
                             LogToDisk("Invalid Start Port: " + Splits[1]);
                             return;
                         }
-                        if (EndPort > StartPort)
+                        if (StartPort > EndPort)
                         {
                             LogToDisk("Invalid Port Range: Start port must be smaller than End port");
                             return;
                         }
-                        if (EndPort < 1 || EndPort > 65535)
-                        {
-                            LogToDisk("Invalid Start Port: " + EndPort);
-                            return;
-                        }
                         if (StartPort < 1 || StartPort > 65535)
                         {
-                            LogToDisk("Invalid End Port: " + StartPort);
+                            LogToDisk("Invalid Start Port: " + StartPort);
                             return;
                         }
-                        for (int j = EndPort; j <= StartPort; j++)
+                        if (EndPort < 1 || EndPort > 65535)
+                        {
+                            LogToDisk("Invalid End Port: " + EndPort);
+                            return;
+                        }
+                        for (int j = StartPort; j <= EndPort; j++)
                             Ports.Add(j);
                     }
                     else
@@ -2321,20 +2321,20 @@ namespace NeptusDroidLib
             bool Success = false;
             try
             {
-                DateTime s3 = DateTime.Now;
+                DateTime ScanStart = DateTime.Now;
                 TcpClient tcpClient = new TcpClient(System.Net.Sockets.AddressFamily.InterNetwork);
-                DateTime s4 = DateTime.Now;
+                DateTime ConnectStart = DateTime.Now;
                 IAsyncResult result = tcpClient.BeginConnect(Dev.IPAddress, Port, null, null);
 
                 // Max wait
                 if (result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(PortScanTimeout)) && tcpClient.Connected)
                 {
-                    int DurationInMs = (int)DateTime.Now.Subtract(s4).TotalMilliseconds;
+                    int DurationInMs = (int)DateTime.Now.Subtract(ConnectStart).TotalMilliseconds;
 
                     // mark the status as online if at least one port is open
                     Dev.Status = "Online";
                     Dev.OpenPortList.Add(Port);
-                    NeptusDroid.LogDebugIPToDisk("Open Port: " + Port + "(" + DateTime.Now.Subtract(s3).TotalSeconds.ToString("0.0000") + "s)", Dev);
+                    NeptusDroid.LogDebugIPToDisk("Open Port: " + Port + "(" + DateTime.Now.Subtract(ScanStart).TotalSeconds.ToString("0.0000") + "s)", Dev);
 
                     // Save the port number.
                     if (Dev.OpenPorts.Length > 0)
