@@ -3502,10 +3502,10 @@ namespace NeptusDroidLib
                     SwitchPort Port = Switch.Ports.SingleOrDefault(o => o.PortNumber == int.Parse(PortSpeeds[i].OID));
                     if (Port != null)
                     {
-                        long intRes;
-                        if (long.TryParse(PortSpeeds[i].Value, out intRes))
+                        long Speed;
+                        if (long.TryParse(PortSpeeds[i].Value, out Speed))
                         {
-                            Port.PortSpeedInt = intRes;
+                            Port.PortSpeedInt = Speed;
                             switch (PortSpeeds[i].Value)
                             {
                                 case "1000000000":
@@ -3527,7 +3527,7 @@ namespace NeptusDroidLib
 
                 // 1.3.6.1.2.1.2.2.1.10 InOctets
                 NeptusDroid.LogDebugIPToDisk("Getting SNMP In Octets at OID 1.3.6.1.2.1.2.2.1.10...", Dev);
-                DateTime S1Start = DateTime.Now;
+                DateTime InStart = DateTime.Now;
                 List<OIDItem> InOctets1 = GetSNMPOIDList("1.3.6.1.2.1.2.2.1.10", Dev, SnmpVersion.Ver2, SnmpCommunity);
                 for (int i = 0; i < InOctets1.Count; i++)
                 {
@@ -3540,41 +3540,41 @@ namespace NeptusDroidLib
                 // Check bitrate
                 Thread.Sleep(5 * 1000);
                 NeptusDroid.LogDebugIPToDisk("Getting SNMP In Octets again at OID 1.3.6.1.2.1.2.2.1.10...", Dev);
-                DateTime S1Stop = DateTime.Now;
+                DateTime InStop = DateTime.Now;
                 List<OIDItem> InOctets2 = GetSNMPOIDList("1.3.6.1.2.1.2.2.1.10", Dev, SnmpVersion.Ver2, SnmpCommunity);
-                double S1Duration = S1Stop.Subtract(S1Start).TotalSeconds;  // seconds
+                double InDuration = InStop.Subtract(InStart).TotalSeconds;  // seconds
                 for (int i = 0; i < InOctets2.Count; i++)
                 {
                     InOctets2[i].OID = InOctets2[i].OID.Replace("1.3.6.1.2.1.2.2.1.10.", "");
                     SwitchPort Port = Switch.Ports.SingleOrDefault(o => o.PortNumber == int.Parse(InOctets2[i].OID));
                     if (Port != null)
                     {
-                        long s1 = Port.InOctets;
-                        long s2 = long.Parse(InOctets2[i].Value);
+                        long FirstOctets = Port.InOctets;
+                        long SecondOctets = long.Parse(InOctets2[i].Value);
 
-                        long OctetsPerSec = 0;
+                        long KbitsPerSec = 0;
                         double PortUtilisation = 0;
 
                         long bitratediff = 0;
-                        if (s1 < 100 || s2 < 100 || s2 <= s1)
+                        if (FirstOctets < 100 || SecondOctets < 100 || SecondOctets <= FirstOctets)
                         {
                             // Ignore as 100 is usually a reset of SNMP counters (when link is up/down)
-                            NeptusDroid.LogDebugIPToDisk("Skipping bandwidth calculation: In1: " + s1 + " In2: " + s2, Dev);
+                            NeptusDroid.LogDebugIPToDisk("Skipping bandwidth calculation: In1: " + FirstOctets + " In2: " + SecondOctets, Dev);
                         }
                         else
                         {
-                            bitratediff = (long)(((s2 * 8) - (s1 * 8)) / S1Duration);
-                            OctetsPerSec = bitratediff / 1024;
+                            bitratediff = (long)(((SecondOctets * 8) - (FirstOctets * 8)) / InDuration);
+                            KbitsPerSec = bitratediff / 1024;
                             if (Port.PortSpeedInt > 0)
                                 PortUtilisation = (bitratediff * 100d) / Port.PortSpeedInt;
                         }
-                        Port.InBitrate = OctetsPerSec.ToString("#0") + " Kb/s";
+                        Port.InBitrate = KbitsPerSec.ToString("#0") + " Kb/s";
                         Port.InUtilisation = PortUtilisation.ToString("#0") + " %";
                     }
                 }
 
                 NeptusDroid.LogDebugIPToDisk("Getting SNMP Out Octets at OID 1.3.6.1.2.1.2.2.1.16...", Dev);
-                DateTime S2Start = DateTime.Now;
+                DateTime OutStart = DateTime.Now;
                 List<OIDItem> OutOctets1 = GetSNMPOIDList("1.3.6.1.2.1.2.2.1.16", Dev, SnmpVersion.Ver2, SnmpCommunity);
                 for (int i = 0; i < OutOctets1.Count; i++)
                 {
@@ -3587,35 +3587,35 @@ namespace NeptusDroidLib
                 // Check bitrate
                 Thread.Sleep(5 * 1000);
                 NeptusDroid.LogDebugIPToDisk("Getting SNMP Out Octets again at OID 1.3.6.1.2.1.2.2.1.16...", Dev);
-                DateTime S2Stop = DateTime.Now;
+                DateTime OutStop = DateTime.Now;
                 List<OIDItem> OutOctets2 = GetSNMPOIDList("1.3.6.1.2.1.2.2.1.16", Dev, SnmpVersion.Ver2, SnmpCommunity);
-                double S2Duration = S2Stop.Subtract(S2Start).TotalSeconds;  // seconds
+                double OutDuration = OutStop.Subtract(OutStart).TotalSeconds;  // seconds
                 for (int i = 0; i < OutOctets2.Count; i++)
                 {
                     OutOctets2[i].OID = OutOctets2[i].OID.Replace("1.3.6.1.2.1.2.2.1.16.", "");
                     SwitchPort Port = Switch.Ports.SingleOrDefault(o => o.PortNumber == int.Parse(OutOctets2[i].OID));
                     if (Port != null)
                     {
-                        long s1 = Port.OutOctets;
-                        long s2 = long.Parse(OutOctets2[i].Value);
+                        long FirstOctets = Port.OutOctets;
+                        long SecondOctets = long.Parse(OutOctets2[i].Value);
 
-                        long OctetsPerSec = 0;
+                        long KbitsPerSec = 0;
                         double PortUtilisation = 0;
 
                         long bitratediff = 0;
-                        if (s1 < 100 || s2 < 100 || s2 <= s1)
+                        if (FirstOctets < 100 || SecondOctets < 100 || SecondOctets <= FirstOctets)
                         {
                             // Ignore as 100 is usually a reset of SNMP counters (when link is up/down)
-                            NeptusDroid.LogDebugIPToDisk("Skipping bandwidth calculation: Out1: " + s1 + " Out2: " + s2, Dev);
+                            NeptusDroid.LogDebugIPToDisk("Skipping bandwidth calculation: Out1: " + FirstOctets + " Out2: " + SecondOctets, Dev);
                         }
                         else
                         {
-                            bitratediff = (long)(((s2 * 8) - (s1 * 8)) / S2Duration);
-                            OctetsPerSec = bitratediff / 1024;
+                            bitratediff = (long)(((SecondOctets * 8) - (FirstOctets * 8)) / OutDuration);
+                            KbitsPerSec = bitratediff / 1024;
                             if (Port.PortSpeedInt > 0)
                                 PortUtilisation = (bitratediff * 100d) / Port.PortSpeedInt;
                         }
-                        Port.OutBitrate = OctetsPerSec.ToString("#0") + " Kb/s";
+                        Port.OutBitrate = KbitsPerSec.ToString("#0") + " Kb/s";
                         Port.OutUtilisation = PortUtilisation.ToString("#0") + " %";
                     }
                 }
@@ -3808,14 +3808,14 @@ namespace NeptusDroidLib
                     if (MACIDTable.Count == 0)
                     {
                         // If MACIDTable (list of device MAC Addresses not found, build from OIDs) e.g. 1.3.6.1.2.1.17.7.1.2.2.1.2.1.0.17.158.237.167.117
-                        string s1 = MACIDToPortList[i].OID.Replace("1.3.6.1.2.1.17.7.1.2.2.1.2.1.", "");
+                        string MACOID = MACIDToPortList[i].OID.Replace("1.3.6.1.2.1.17.7.1.2.2.1.2.1.", "");
                         // Pad each byte as sometimes it is 1 or 2 digits
-                        string MACAdd = int.Parse(s1.Split('.')[0]).ToString("X").PadLeft(2, '0')
-                                      + int.Parse(s1.Split('.')[1]).ToString("X").PadLeft(2, '0')
-                                      + int.Parse(s1.Split('.')[2]).ToString("X").PadLeft(2, '0')
-                                      + int.Parse(s1.Split('.')[3]).ToString("X").PadLeft(2, '0')
-                                      + int.Parse(s1.Split('.')[4]).ToString("X").PadLeft(2, '0')
-                                      + int.Parse(s1.Split('.')[5]).ToString("X").PadLeft(2, '0');
+                        string MACAdd = int.Parse(MACOID.Split('.')[0]).ToString("X").PadLeft(2, '0')
+                                      + int.Parse(MACOID.Split('.')[1]).ToString("X").PadLeft(2, '0')
+                                      + int.Parse(MACOID.Split('.')[2]).ToString("X").PadLeft(2, '0')
+                                      + int.Parse(MACOID.Split('.')[3]).ToString("X").PadLeft(2, '0')
+                                      + int.Parse(MACOID.Split('.')[4]).ToString("X").PadLeft(2, '0')
+                                      + int.Parse(MACOID.Split('.')[5]).ToString("X").PadLeft(2, '0');
                         SME.DeviceMACAddress = MACAdd;
                         SME.PortNumber = int.Parse(MACIDToPortList[i].Value);
                         SME.OID = MACIDToPortList[i].OID;
