@@ -333,40 +333,40 @@ namespace NeptusDroidLib
         {
             try
             {
-                string s = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + AppName;
-                if (!Directory.Exists(s))
+                string Folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\" + AppName;
+                if (!Directory.Exists(Folder))
                 {
-                    Directory.CreateDirectory(s);
+                    Directory.CreateDirectory(Folder);
                 }
                 Directory.CreateDirectory(AppLogPath);  // Create the folders before the access rules, which not every platform has
                 Directory.CreateDirectory(AppConfigPath);
-                DirectorySecurity d = Directory.GetAccessControl(s);
-                SecurityIdentifier a = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-                FileSystemAccessRule r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
-                d.AddAccessRule(r);
-                Directory.SetAccessControl(s, d);
+                DirectorySecurity Security = Directory.GetAccessControl(Folder);
+                SecurityIdentifier Admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+                FileSystemAccessRule Rule = new FileSystemAccessRule(Admins, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
+                Security.AddAccessRule(Rule);
+                Directory.SetAccessControl(Folder, Security);
 
                 if (!Directory.Exists(AppLogPath))
                 {
                     Directory.CreateDirectory(AppLogPath);
                 }
-                s = AppLogPath;
-                d = Directory.GetAccessControl(s);
-                a = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-                r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
-                d.AddAccessRule(r);
-                Directory.SetAccessControl(s, d);
+                Folder = AppLogPath;
+                Security = Directory.GetAccessControl(Folder);
+                Admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+                Rule = new FileSystemAccessRule(Admins, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
+                Security.AddAccessRule(Rule);
+                Directory.SetAccessControl(Folder, Security);
 
                 if (!Directory.Exists(AppConfigPath))
                 {
                     Directory.CreateDirectory(AppConfigPath);
                 }
-                s = AppConfigPath;
-                d = Directory.GetAccessControl(s);
-                a = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-                r = new FileSystemAccessRule(a, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
-                d.AddAccessRule(r);
-                Directory.SetAccessControl(s, d);
+                Folder = AppConfigPath;
+                Security = Directory.GetAccessControl(Folder);
+                Admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+                Rule = new FileSystemAccessRule(Admins, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow);
+                Security.AddAccessRule(Rule);
+                Directory.SetAccessControl(Folder, Security);
             }
             catch (Exception Ex)
             {
