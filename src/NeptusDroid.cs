@@ -1944,15 +1944,15 @@ namespace NeptusDroidLib
                 {
                     ManagementObject mo = objects[i];
 
-                    List<string> r2 = new List<string>();
-                    List<string> r1 = new List<string>();
+                    List<string> Row = new List<string>();
+                    List<string> PropertyNames = new List<string>();
                     List<System.Management.PropertyData> mdata = mo.Properties.Cast<System.Management.PropertyData>().ToList();
                     for (int j = 0; j < mdata.Count; j++)
                     {
                         System.Management.PropertyData pd = mdata[j];
 
                         if (i == 0)
-                            r1.Add(pd.Name);
+                            PropertyNames.Add(pd.Name);
 
                         if (pd.IsArray && pd.Value != null)
                         {
@@ -1963,19 +1963,19 @@ namespace NeptusDroidLib
                             }
                             if (Val.EndsWith(";"))
                                 Val = Val.Substring(0, Val.Length - 1);
-                            r2.Add(Val);
+                            Row.Add(Val);
                             if (Results.Count < 5)
                                 LogDebugIPToDisk("WMI Read: " + Query + " Result: " + Val, Dev);
                         }
                         else
                         {
                             object val = pd.Value ?? "";
-                            r2.Add(val.ToString());
+                            Row.Add(val.ToString());
                             if (Results.Count < 5)
                                 LogDebugIPToDisk("WMI Read: " + Query + " Result: " + val.ToString(), Dev);
                         }
                     }
-                    Results.Add(r2);
+                    Results.Add(Row);
                 }
                 if (Results.Count == 0)
                     Results.Add(new List<string>() { "None Found" });
@@ -2030,19 +2030,19 @@ namespace NeptusDroidLib
             {
                 // Get the method name of the calling function
                 StackFrame callStack = new StackFrame(1);
-                MethodBase methodName = callStack.GetMethod();
-                Type ClassName = methodName.DeclaringType;
-                if (ClassName == typeof(NeptusDroid))
+                MethodBase Method = callStack.GetMethod();
+                Type ClassType = Method.DeclaringType;
+                if (ClassType == typeof(NeptusDroid))
                 {
                     callStack = new StackFrame(2);
-                    methodName = callStack.GetMethod();
-                    ClassName = methodName.DeclaringType;
+                    Method = callStack.GetMethod();
+                    ClassType = Method.DeclaringType;
                 }
-                string AllText = ClassName + "." + methodName.Name;
+                string AllText = ClassType + "." + Method.Name;
 
                 // Clean up text returned by Dispatcher Timer events
                 if (AllText.StartsWith("NeptusDroidWatchdog.NeptusDroidWatchdog"))
-                    AllText = ClassName.Name;
+                    AllText = ClassType.Name;
 
                 string Path = AppLogPath + "NeptusDroid";
                 try
@@ -2122,9 +2122,9 @@ namespace NeptusDroidLib
                 // Get the method name of the calling function
                 Msg = Msg.Replace("\n", "").Replace("\r", "");
                 StackFrame callStack = new StackFrame(1);
-                MethodBase methodName = callStack.GetMethod();
-                Type ClassName = methodName.DeclaringType;
-                string AllText = ClassName + "." + methodName.Name;
+                MethodBase Method = callStack.GetMethod();
+                Type ClassType = Method.DeclaringType;
+                string AllText = ClassType + "." + Method.Name;
 
                 // Archive log file
                 if (File.Exists(NeptusDroid.AppLogPath + "NeptusDroid-Debug-" + Dev.IPAddress + ".log"))
