@@ -3258,16 +3258,16 @@ namespace NeptusDroidLib
                 }
 
                 // Date Time
-                ONVIFDevice.SystemDateTime DateTime = null;
+                ONVIFDevice.SystemDateTime DeviceDateTime = null;
                 try
                 {
-                    DateTime = client.GetSystemDateAndTime();
-                    if (DateTime.LocalDateTime != null)
+                    DeviceDateTime = client.GetSystemDateAndTime();
+                    if (DeviceDateTime.LocalDateTime != null)
                     {
-                        UpdateParameter(Dev, "DateTime", DateTime.LocalDateTime.Date.Year.ToString() + "-" + DateTime.LocalDateTime.Date.Month.ToString("0#") + "-"
-                                                        + DateTime.LocalDateTime.Date.Day.ToString("0#") + " " + DateTime.LocalDateTime.Time.Hour.ToString("0#") + ":"
-                                                        + DateTime.LocalDateTime.Time.Minute.ToString("0#") + ":" + DateTime.LocalDateTime.Time.Second.ToString("0#") + " ["
-                                                        + DateTime.TimeZone.TZ + "]");
+                        UpdateParameter(Dev, "DateTime", DeviceDateTime.LocalDateTime.Date.Year.ToString() + "-" + DeviceDateTime.LocalDateTime.Date.Month.ToString("0#") + "-"
+                                                        + DeviceDateTime.LocalDateTime.Date.Day.ToString("0#") + " " + DeviceDateTime.LocalDateTime.Time.Hour.ToString("0#") + ":"
+                                                        + DeviceDateTime.LocalDateTime.Time.Minute.ToString("0#") + ":" + DeviceDateTime.LocalDateTime.Time.Second.ToString("0#") + " ["
+                                                        + DeviceDateTime.TimeZone.TZ + "]");
                     }
                     else
                     {
@@ -3307,21 +3307,21 @@ namespace NeptusDroidLib
                         try
                         {
                             // Create a new device media object that contains the host address and the binding credentials
-                            var httpTransport2 = new HttpTransportBindingElement();
-                            httpTransport2.AuthenticationScheme = System.Net.AuthenticationSchemes.Digest;
-                            Binding binding2 = new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap12WSAddressing10, Encoding.UTF8), httpTransport2);
+                            var mediaTransport = new HttpTransportBindingElement();
+                            mediaTransport.AuthenticationScheme = System.Net.AuthenticationSchemes.Digest;
+                            Binding mediaBinding = new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap12WSAddressing10, Encoding.UTF8), mediaTransport);
 
-                            ONVIFMedia.MediaClient client2 = new ONVIFMedia.MediaClient(binding2, new EndpointAddress(url.ToString()));
-                            client2.ClientCredentials.HttpDigest.ClientCredential.UserName = Username;
-                            client2.ClientCredentials.HttpDigest.ClientCredential.Password = Password;
-                            client2.ClientCredentials.HttpDigest.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Impersonation;
-                            ONVIFMedia.Profile[] Profiles = client2.GetProfiles();
+                            ONVIFMedia.MediaClient mediaClient = new ONVIFMedia.MediaClient(mediaBinding, new EndpointAddress(url.ToString()));
+                            mediaClient.ClientCredentials.HttpDigest.ClientCredential.UserName = Username;
+                            mediaClient.ClientCredentials.HttpDigest.ClientCredential.Password = Password;
+                            mediaClient.ClientCredentials.HttpDigest.AllowedImpersonationLevel = System.Security.Principal.TokenImpersonationLevel.Impersonation;
+                            ONVIFMedia.Profile[] Profiles = mediaClient.GetProfiles();
                             LogDebugIPToDisk("ONVIF read Media Profiles from URL: " + url, Dev);
 
                             string profileToken = Profiles[0].token;
                             LogDebugIPToDisk("ONVIF Media Profile Token: " + profileToken, Dev);
 
-                            ONVIFMedia.MediaUri uri = client2.GetSnapshotUri(profileToken);
+                            ONVIFMedia.MediaUri uri = mediaClient.GetSnapshotUri(profileToken);
                             LogDebugIPToDisk("ONVIF Media URI: " + uri.Uri, Dev);
                             UpdateParameter(Dev, "ONVIF Media URI", uri.Uri);
 
