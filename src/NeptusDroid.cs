@@ -1511,7 +1511,7 @@ namespace NeptusDroidLib
                 Thread.Sleep(200);
 
                 // CPU
-                int TotalNumPhysProcs = 0;
+                int TotalNumLogicalProcs = 0;
                 double TotalCPUUsage = 0;
                 Q = "select LoadPercentage, name, NumberOfLogicalProcessors from win32_processor";
                 LogDebugIPToDisk("WMI Beginning Read: " + Q, Dev);
@@ -1526,19 +1526,19 @@ namespace NeptusDroidLib
                     if (Results.Count == 1)
                     {
                         TotalCPUUsage = double.Parse(Results[0][0]);
-                        TotalNumPhysProcs = int.Parse(Results[0][2]);
+                        TotalNumLogicalProcs = int.Parse(Results[0][2]);
                     }
                     else
                     {
                         for (int i = 0; i < Results.Count; i++)
                         {
                             TotalCPUUsage += double.Parse(Results[i][0]);
-                            TotalNumPhysProcs += int.Parse(Results[i][2]);
+                            TotalNumLogicalProcs += int.Parse(Results[i][2]);
                         }
                         TotalCPUUsage = TotalCPUUsage / Results.Count;
                     }
                     UpdateParameter(Dev, "CPU Usage", TotalCPUUsage.ToString());
-                    UpdateParameter(Dev, "CPU Cores", TotalNumPhysProcs.ToString());
+                    UpdateParameter(Dev, "CPU Cores", TotalNumLogicalProcs.ToString());
                 }
                 Query.Dispose();
                 MC.Dispose();
@@ -1565,7 +1565,7 @@ namespace NeptusDroidLib
                             break;
 
                         List<string> rec = Results[i];
-                        string Val = rec[1] + "  ID:" + rec[0] + " (" + (int)((double.Parse(rec[2]) / TotalNumPhysProcs)) + " %)";
+                        string Val = rec[1] + "  ID:" + rec[0] + " (" + (int)((double.Parse(rec[2]) / TotalNumLogicalProcs)) + " %)";
                         UpdateParameter(Dev, "Top CPU Process " + (i + 1), Val);
                     }
 
@@ -2203,8 +2203,8 @@ namespace NeptusDroidLib
                 if (ArpResults.Contains(" " + Dev.IPAddress + "  ") && ArpResults.ToLower().Contains("dynamic"))
                 {
                     Index = ArpResults.IndexOf(" " + Dev.IPAddress + "  ") + Dev.IPAddress.Length + 3;
-                    int Index2 = ArpResults.IndexOf("dynamic", Index) - Index;
-                    if (Index2 > 0 && !ArpResults.Substring(Index, Index2).Contains('\n'))
+                    int Length = ArpResults.IndexOf("dynamic", Index) - Index;
+                    if (Length > 0 && !ArpResults.Substring(Index, Length).Contains('\n'))
                     {
                         Results = ArpResults.Substring(Index, ArpResults.IndexOf("dynamic", Index) - Index).Trim();
                         if (Dev.MACAddress == null || Dev.MACAddress.Length != 12)  // Update MAC Address only if not already set
@@ -2528,8 +2528,8 @@ namespace NeptusDroidLib
                     SNMPRecords = GetSNMPOIDList("1.3.6.1.4.1.50001.1.241.1.5", Dev, SnmpVersion.Ver2, SnmpCommunity);
                     for (int i = 0; i < SNMPRecords.Count; i++)
                     {
-                        int Records = int.Parse(SNMPRecords[i].Value);
-                        UpdateParameter(Dev, "Disk Size " + (i + 1), (Records / 1024) + " GB");
+                        int Capacity = int.Parse(SNMPRecords[i].Value);
+                        UpdateParameter(Dev, "Disk Size " + (i + 1), (Capacity / 1024) + " GB");
                     }
                     return;
                 }
