@@ -45,8 +45,7 @@ namespace NeptusDroidExample
             }
             foreach (NeptusDroid.DeviceThread DT in NeptusDroid.DeviceThreads)
             {
-                NeptusDroid.DeviceThread Current = DT;
-                DT.Thread = new Thread(() => NeptusDroid.RunThread(Current));
+                DT.Thread = new Thread(() => NeptusDroid.RunThread(DT));
                 DT.Thread.Start();
             }
             foreach (NeptusDroid.DeviceThread DT in NeptusDroid.DeviceThreads)
